@@ -183,11 +183,11 @@ public sealed class RunEventLogReader
                 Tool: tool,
                 Success: success,
                 ExitCode: exitCode,
-                OccurredAt: occurredAt,
-                EventRunId: eventRunId,
-                EventProjectRoot: eventProjectRoot,
-                EventEnvProfile: eventEnvProfile,
-                EventVersion: eventVersion);
+                Timestamp: occurredAt,
+                RunId: eventRunId,
+                ProjectRoot: eventProjectRoot,
+                EnvProfile: eventEnvProfile,
+                RunEventVersion: eventVersion);
             return true;
         }
         catch

@@ -71,9 +71,9 @@ public sealed class ToolchainManagerService
         foreach (var tool in missing)
         {
             onEvent?.Invoke(new RunEvent(
-                TargetName: "toolchain",
+                Category: "toolchain",
                 Type: RunEventType.ProbeFailed,
-                Summary: $"Tool '{tool}' is missing.",
+                Message: $"Tool '{tool}' is missing.",
                 Tool: tool,
                 Success: false));
 
@@ -81,9 +81,9 @@ public sealed class ToolchainManagerService
                 .ConfigureAwait(false);
 
             onEvent?.Invoke(new RunEvent(
-                TargetName: "toolchain",
+                Category: "toolchain",
                 Type: RunEventType.InstallPlanPrepared,
-                Summary: plan.Summary,
+                Message: plan.Summary,
                 Tool: tool,
                 Success: plan.Supported));
 
@@ -107,18 +107,18 @@ public sealed class ToolchainManagerService
             foreach (var command in plan.Commands)
             {
                 onEvent?.Invoke(new RunEvent(
-                    TargetName: "toolchain",
+                    Category: "toolchain",
                     Type: RunEventType.InstallCommandStarted,
-                    Summary: $"{command.Command} {string.Join(" ", command.Args)}",
+                    Message: $"{command.Command} {string.Join(" ", command.Args)}",
                     Tool: tool));
 
                 var run = await _installer.RunInstallAsync(command, projectRoot, onOutput, cancellationToken: cancellationToken)
                     .ConfigureAwait(false);
 
                 onEvent?.Invoke(new RunEvent(
-                    TargetName: "toolchain",
+                    Category: "toolchain",
                     Type: RunEventType.InstallCommandCompleted,
-                    Summary: $"Install command exited {run.ExitCode}.",
+                    Message: $"Install command exited {run.ExitCode}.",
                     Tool: tool,
                     Success: run.Success,
                     ExitCode: run.ExitCode));

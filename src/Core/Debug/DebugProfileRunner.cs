@@ -39,7 +39,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
 
         // Raised before any probing, so every path ends with a matching DebugCompleted event.
         onEvent?.Invoke(new RunEvent(
-            Source: "debug",
+            Category: "debug",
             Type: RunEventType.DebugStarted,
             Message: $"Debug profile '{profile.Id}' started."));
 
@@ -57,7 +57,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
                 .ConfigureAwait(false);
             probes.Add(p);
             onEvent?.Invoke(new RunEvent(
-                Source: "debug",
+                Category: "debug",
                 Type: RunEventType.ProbeChecked,
                 Message: p.IsAvailable
                     ? $"Tool '{req.Tool}' is available."
@@ -86,7 +86,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
             if (req.InstallPolicy == InstallPolicy.Never)
             {
                 onEvent?.Invoke(new RunEvent(
-                    Source: "debug",
+                    Category: "debug",
                     Type: RunEventType.DebugCompleted,
                     Message: $"Missing prerequisite '{req.Tool}'.",
                     Tool: req.Tool,
@@ -104,7 +104,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
             var installPlan = await _installer.GetInstallPlanAsync(req.Tool, projectRoot, config, cancellationToken)
                 .ConfigureAwait(false);
             onEvent?.Invoke(new RunEvent(
-                Source: "debug",
+                Category: "debug",
                 Type: RunEventType.InstallPlanPrepared,
                 Message: installPlan.Summary,
                 Tool: req.Tool,
@@ -115,7 +115,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
             if (!installPlan.Supported || installPlan.Commands.Count == 0)
             {
                 onEvent?.Invoke(new RunEvent(
-                    Source: "debug",
+                    Category: "debug",
                     Type: RunEventType.DebugCompleted,
                     Message: $"No installer plan available for '{req.Tool}'.",
                     Tool: req.Tool,
@@ -137,7 +137,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
             if (!approved)
             {
                 onEvent?.Invoke(new RunEvent(
-                    Source: "debug",
+                    Category: "debug",
                     Type: RunEventType.InstallDeclined,
                     Message: $"Install declined for '{req.Tool}'.",
                     Tool: req.Tool,
@@ -157,7 +157,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
             foreach (var installCmd in installPlan.Commands)
             {
                 onEvent?.Invoke(new RunEvent(
-                    Source: "debug",
+                    Category: "debug",
                     Type: RunEventType.InstallCommandStarted,
                     Message: $"{installCmd.Command} {string.Join(" ", installCmd.Args)}",
                     Tool: req.Tool));
@@ -166,7 +166,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
                 var installRes = await _installer.RunInstallAsync(installCmd, projectRoot, onOutput, envOverrides, cancellationToken)
                     .ConfigureAwait(false);
                 onEvent?.Invoke(new RunEvent(
-                    Source: "debug",
+                    Category: "debug",
                     Type: RunEventType.InstallCommandCompleted,
                     Message: $"Install command exited {installRes.ExitCode}.",
                     Tool: req.Tool,
@@ -175,7 +175,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
                 if (!installRes.Success)
                 {
                     onEvent?.Invoke(new RunEvent(
-                        Source: "debug",
+                        Category: "debug",
                         Type: RunEventType.DebugCompleted,
                         Message: $"Install failed for '{req.Tool}'.",
                         Tool: req.Tool,
@@ -215,7 +215,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
         }
 
         onEvent?.Invoke(new RunEvent(
-            Source: "debug",
+            Category: "debug",
             Type: RunEventType.DebugCommandStarted,
             Message: $"{profile.Command} {string.Join(" ", profile.Args)}"));
         var result = await ProcessRunner.RunAsync(
@@ -239,13 +239,13 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
         // Two events are raised: one for the process exit and one closing the whole debug run,
         // matching the DebugCompleted raised on each early return.
         onEvent?.Invoke(new RunEvent(
-            Source: "debug",
+            Category: "debug",
             Type: RunEventType.DebugCommandCompleted,
             Message: $"Debug command exited {result.ExitCode}.",
             Success: result.Success,
             ExitCode: result.ExitCode));
         onEvent?.Invoke(new RunEvent(
-            Source: "debug",
+            Category: "debug",
             Type: RunEventType.DebugCompleted,
             Message: result.Success ? "Debug run completed." : "Debug run failed.",
             Success: result.Success,

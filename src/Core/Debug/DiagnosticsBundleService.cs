@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json;
 using Garralia.Config;
 using System.Security.Cryptography;
@@ -18,11 +19,12 @@ public sealed class DiagnosticsBundleService : IDiagnosticsBundleService
     {
         try
         {
-            // Second resolution only, so two bundles of the same category within one second share
-            // a folder and the later files overwrite the earlier ones.
-            var stamp = DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss");
-            // An absolute OutputDir makes Path.Combine ignore ProjectRoot entirely.
-            var root = Path.GetFullPath(Path.Combine(request.ProjectRoot, request.DiagnosticsOptions.OutputDir));
+            // Millisecond resolution, so two bundles of the same category within one second get
+            // folders of their own.
+            var stamp = DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss-fff");
+            // An absolute OutputDir makes Path.Combine ignore ProjectRoot entirely; a null one means
+            // .garralia/diagnostics under the project root.
+            var root = Path.GetFullPath(Path.Combine(request.ProjectRoot, request.DiagnosticsOptions.OutputDir ?? Path.Combine(".garralia", "diagnostics")));
             var bundleDir = Path.Combine(root, $"{request.Category}-{stamp}");
             Directory.CreateDirectory(bundleDir);
 
@@ -55,13 +57,15 @@ public sealed class DiagnosticsBundleService : IDiagnosticsBundleService
             // earlier write failed or was cancelled.
             await File.WriteAllTextAsync(summaryPath, JsonSerializer.Serialize(summary, JsonOptions), cancellationToken);
 
-            return new DiagnosticsBundleResult(true, bundleDir, Message: "Diagnostics bundle generated.");
+            var zipPath = bundleDir + ".zip";
+            ZipFile.CreateFromDirectory(bundleDir, zipPath);
+            return new DiagnosticsBundleResult(true, bundleDir, zipPath, Message: "Diagnostics bundle generated.");
         }
         catch (Exception ex)
         {
             // Every failure, cancellation included, comes back as a false result with an empty
             // path rather than an exception, and files already written stay on disk.
-            return new DiagnosticsBundleResult(false, string.Empty, Message: ex.Message);
+            return new DiagnosticsBundleResult(false, string.Empty, ZipPath: null, Message: ex.Message);
         }
     }
 
