@@ -43,9 +43,11 @@ public static class ConfigLoader
         while (dir != null)
         {
             // Check for sdtconfig-NNN.json first (preferred)
-            var garraliaFiles = dir.GetFiles("sdtconfig-*.json");
-            // GetFiles order is not guaranteed, so with several sdtconfig-*.json files in one
-            // folder the match picked is not fixed.
+            // Taken in name order, ignoring case, so with several sdtconfig-*.json files in one
+            // folder the same one is always picked.
+            var garraliaFiles = dir.GetFiles("sdtconfig-*.json")
+                .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
+                .ToArray();
             if (garraliaFiles.Length > 0)
                 return garraliaFiles[0].FullName;
 

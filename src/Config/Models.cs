@@ -191,7 +191,7 @@ public sealed class DebugDiagnosticsOptions
     public bool IncludeAllEnv { get; init; } = false;
     public List<string> CaptureEnvKeys { get; init; } = [];
     public bool RedactSensitive { get; init; } = true;
-    public List<string> SensitiveKeyPatterns { get; init; } = [];
+    public List<string> SensitiveKeyPatterns { get; init; } = ["TOKEN", "SECRET", "PASSWORD", "KEY"];
     public List<string> RedactionAllowKeys { get; init; } = [];
     public bool BundleOnFailure { get; init; } = true;
 }

@@ -54,8 +54,8 @@ public static class WorkflowModelBuilder
     {
         requirementResolver ??= new RequirementResolver();
 
-        // Unlike Normalize, this ignores legacy mode and any existing workflows, which are
-        // replaced by the converted targets; with no targets the preview has no workflows.
+        // Unlike Normalize, this ignores legacy mode; existing workflows are kept and the
+        // converted targets follow them.
         var converted = ConvertLegacyTargets(config.Targets, requirementResolver);
         return new DevToolConfig
         {
@@ -63,7 +63,7 @@ public static class WorkflowModelBuilder
             Version = config.Version,
             // Preserve strict-schema shape by moving legacy targets into workflows.
             Targets = new List<BuildTarget>(),
-            Workflows = converted,
+            Workflows = [.. config.Workflows, .. converted],
             Env = config.Env,
             Toolchains = config.Toolchains,
             Tooling = config.Tooling,

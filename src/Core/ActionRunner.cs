@@ -339,9 +339,10 @@ public sealed class ActionRunner : IActionRunner
         for (var i = 0; i < value.Length; i++)
         {
             var current = value[i];
-            // An uppercase letter after the first position gets a dash unless one precedes it:
-            // "TauriBundles" gives "tauri-bundles", but "URLPath" gives "u-r-l-path".
-            if (char.IsUpper(current) && i > 0 && value[i - 1] != '-')
+            // An uppercase letter after the first position gets a dash unless one precedes it; a
+            // run of capitals is one word: "TauriBundles" gives "tauri-bundles", "URLPath" "url-path".
+            if (char.IsUpper(current) && i > 0 && value[i - 1] != '-'
+                && (!char.IsUpper(value[i - 1]) || (i + 1 < value.Length && char.IsLower(value[i + 1]))))
             {
                 chars.Add('-');
             }

@@ -54,10 +54,11 @@ public sealed class PrereqInstallerService : IPrereqInstaller
             using var process = new Process { StartInfo = startInfo };
             process.Start();
 
-            // Stdout is read to the end before stderr. If the helper filled the stderr pipe first,
-            // it could block while this side still waits on stdout.
-            var stdout = await process.StandardOutput.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+            // Both streams are read at once, so a helper that fills the stderr pipe first does not
+            // block while this side waits on stdout.
+            var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
             var stderr = await process.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+            var stdout = await stdoutTask.ConfigureAwait(false);
             await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
 
             // A nonzero exit is treated as a failed plan even if stdout holds JSON.
@@ -296,9 +297,10 @@ public sealed class PrereqInstallerService : IPrereqInstaller
         {
             var script = args[1];
 
-            // The apt check matches " apt " with spaces on both sides, so a script that starts
-            // with "apt install" is only caught if it also contains "apt-get".
-            if (script.Contains("apt-get", StringComparison.OrdinalIgnoreCase) || script.Contains(" apt ", StringComparison.OrdinalIgnoreCase))
+            // The apt check matches "apt-get", " apt " with spaces on both sides, or a script
+            // that starts with "apt ".
+            if (script.Contains("apt-get", StringComparison.OrdinalIgnoreCase) || script.Contains(" apt ", StringComparison.OrdinalIgnoreCase)
+                || script.StartsWith("apt ", StringComparison.OrdinalIgnoreCase))
             {
                 if (!script.Contains("DEBIAN_FRONTEND=noninteractive", StringComparison.OrdinalIgnoreCase))
                 {

@@ -69,15 +69,15 @@ public sealed class RunEventLogReader
         string projectRoot,
         int maxItems = 50)
     {
-        // maxItems limits files, not history items; files with no parseable events are skipped
-        // afterwards, so fewer than maxItems items may come back.
-        var files = ListEventFiles(projectRoot)
-            .Take(maxItems)
-            .ToList();
+        // maxItems limits history items; files with no parseable events are skipped and do not
+        // count.
+        var files = ListEventFiles(projectRoot);
 
         var items = new List<RunHistoryItem>();
         foreach (var file in files)
         {
+            if (items.Count >= maxItems)
+                break;
             var lines = ReadEvents(file.Path);
             if (lines.Count == 0)
                 continue;

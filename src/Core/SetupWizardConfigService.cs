@@ -142,6 +142,7 @@ public sealed class SetupWizardConfigService
         // order.
         return new ToolingConfig
         {
+            DefaultInstallPolicy = config.Tooling?.DefaultInstallPolicy ?? InstallPolicy.Prompt,
             Tools = existing.Values
                 .OrderBy(t => t.Tool, StringComparer.OrdinalIgnoreCase)
                 .ToList()

@@ -65,10 +65,11 @@ public sealed class ToolProbeService : IToolProbe
 
             using var process = new Process { StartInfo = startInfo };
             process.Start();
-            // Stdout is read to the end before stderr is touched, so a helper that fills the
-            // stderr pipe first can block until cancellation.
-            var stdout = await process.StandardOutput.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+            // Both streams are read at once, so a helper that fills the stderr pipe first does not
+            // block.
+            var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
             var stderr = await process.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+            var stdout = await stdoutTask.ConfigureAwait(false);
             await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
 
             // A non-zero exit reports unavailable with the helper's stderr as the detail, even
@@ -164,8 +165,9 @@ private static async Task<ProbeResult> ProbeDirectAsync(
         }
         using var process = new Process { StartInfo = startInfo };
         process.Start();
-        var stdout = await process.StandardOutput.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+        var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var stderr = await process.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+        var stdout = await stdoutTask.ConfigureAwait(false);
         await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
 
         if (process.ExitCode != 0)
