@@ -273,7 +273,7 @@ public static class ConfigLoader
         var raw = File.ReadAllText(path);
         // JsonNode.Parse returns null for a literal "null" document; malformed JSON throws a
         // JsonException instead.
-        var node = JsonNode.Parse(raw) ?? throw new InvalidOperationException($"{label} at {path} deserialized to null.");
+        var node = JsonNode.Parse(raw, documentOptions: new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip }) ?? throw new InvalidOperationException($"{label} at {path} deserialized to null.");
         return node as JsonObject ?? throw new InvalidOperationException($"{label} at {path} must be a JSON object.");
     }
 

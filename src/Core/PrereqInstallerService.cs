@@ -15,7 +15,8 @@ public sealed class PrereqInstallerService : IPrereqInstaller
     /// <summary>
     /// Order of sources: configured commands first, then the diag.py helper, then built-in
     /// templates. Every failure of the helper (missing script, nonzero exit, null JSON, no usable
-    /// commands, exception) falls back to the templates with a summary saying why.
+    /// commands, exception) falls back to the templates with a summary saying why; cancellation
+    /// kills the helper and is passed on.
     /// </summary>
     public async Task<InstallPlan> GetInstallPlanAsync(string tool, string projectRoot, DevToolConfig? config = null, CancellationToken cancellationToken = default)
     {
@@ -38,7 +39,7 @@ public sealed class PrereqInstallerService : IPrereqInstaller
         {
             var startInfo = new ProcessStartInfo
             {
-                FileName = PythonResolver.ResolveExecutable(),
+                FileName = CommandResolver.ResolveWithTrace(PythonResolver.ResolveExecutable(), config, "python").Resolved,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -53,6 +54,7 @@ public sealed class PrereqInstallerService : IPrereqInstaller
 
             using var process = new Process { StartInfo = startInfo };
             process.Start();
+            using var killOnCancel = ProcessRunner.KillOnCancel(process, cancellationToken);
 
             // Both streams are read at once, so a helper that fills the stderr pipe first does not
             // block while this side waits on stdout.
@@ -101,7 +103,7 @@ public sealed class PrereqInstallerService : IPrereqInstaller
 
             return NormalizePlan(new InstallPlan(payload.Tool ?? tool, payload.Supported, payload.Summary ?? $"Install {tool}", commands));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return NormalizePlan(FallbackPlan(tool) with
             {
@@ -234,9 +236,11 @@ public sealed class PrereqInstallerService : IPrereqInstaller
         EnsureWingetFlag(args, "--accept-source-agreements");
         EnsureWingetFlag(args, "--disable-interactivity");
 
-        // Ensure the winget source is used.
-        EnsureWingetFlag(args, "--source");
-        EnsureWingetFlag(args, "winget");
+        // Ensure the winget source is used, unless the command already names a source.
+        if (!args.Contains("--source", StringComparer.OrdinalIgnoreCase))
+        {
+            args.AddRange(["--source", "winget"]);
+        }
 
         return new InstallCommand(command.Command, args);
     }

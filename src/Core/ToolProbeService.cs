@@ -41,7 +41,7 @@ public sealed class ToolProbeService : IToolProbe
         {
             var startInfo = new ProcessStartInfo
             {
-                FileName = PythonResolver.ResolveExecutable(),
+                FileName = CommandResolver.ResolveWithTrace(PythonResolver.ResolveExecutable(), config, "python").Resolved,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -65,6 +65,7 @@ public sealed class ToolProbeService : IToolProbe
 
             using var process = new Process { StartInfo = startInfo };
             process.Start();
+            using var killOnCancel = Garralia.Runner.ProcessRunner.KillOnCancel(process, cancellationToken);
             // Both streams are read at once, so a helper that fills the stderr pipe first does not
             // block.
             var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
@@ -89,7 +90,7 @@ public sealed class ToolProbeService : IToolProbe
             // is used only when the JSON omits it.
             return new ProbeResult(parsed.Tool ?? tool, parsed.Available, parsed.Version, parsed.Details);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new ProbeResult(tool, false, Version: null, Details: ex.Message);
         }
@@ -165,6 +166,7 @@ private static async Task<ProbeResult> ProbeDirectAsync(
         }
         using var process = new Process { StartInfo = startInfo };
         process.Start();
+        using var killOnCancel = Garralia.Runner.ProcessRunner.KillOnCancel(process, cancellationToken);
         var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var stderr = await process.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
         var stdout = await stdoutTask.ConfigureAwait(false);
@@ -185,7 +187,7 @@ private static async Task<ProbeResult> ProbeDirectAsync(
         var successDetails = $"{resolution.Source}: {resolution.Resolved}";
         return new ProbeResult(tool, true, version, successDetails);
     }
-    catch (Exception ex)
+    catch (Exception ex) when (ex is not OperationCanceledException)
     {
         return new ProbeResult(tool, false, Version: null, Details: $"{resolution.Source}: {resolution.Resolved} | {ex.Message}");
     }

@@ -62,16 +62,23 @@ public static class ProcessRunner
             return new RunResult(-1, stopwatch.Elapsed);
         }
 
-        using var registration = cancellationToken.Register(() =>
-        {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-        });
+        using var registration = KillOnCancel(process, cancellationToken);
         await Task.WhenAll(
             PumpAsync(process.StandardOutput, false, Emit),
             PumpAsync(process.StandardError, true, Emit)).ConfigureAwait(false);
         await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
         return new RunResult(process.ExitCode, stopwatch.Elapsed);
     }
+
+    /// <summary>
+    /// Kills the started process and its children when the token is cancelled, until the
+    /// registration is disposed.
+    /// </summary>
+    public static CancellationTokenRegistration KillOnCancel(Process process, CancellationToken cancellationToken) =>
+        cancellationToken.Register(() =>
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+        });
 
     private static async Task PumpAsync(StreamReader reader, bool isError, Action<string, bool> emit)
     {

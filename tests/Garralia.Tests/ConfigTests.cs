@@ -10,9 +10,9 @@ public class ConfigTests
     {
         using var workspace = new TempProject();
         workspace.Write("garralia-workspace.json", "{}");
-        workspace.Write("garralia-defaults.json", """{ "name": "Default", "version": "9.9.9" }""");
+        workspace.Write("garralia-defaults.json", """{ "name": "Default", "version": "9.9.9", } // shared""");
         var project = Path.Combine(workspace.Root, "app");
-        workspace.Write("app/devtool.json", """{ "name": "App", "workflows": [ { "id": "build" } ] }""");
+        workspace.Write("app/devtool.json", """{ /* own */ "name": "App", "workflows": [ { "id": "build" }, ] }""");
         Directory.CreateDirectory(Path.Combine(project, "src", "deep"));
 
         var loaded = ConfigLoader.FindAndLoad(Path.Combine(project, "src", "deep"))!;
