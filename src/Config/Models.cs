@@ -230,7 +230,7 @@ public sealed class PythonToolchain
 
     /// <summary>
     /// Path to pip.py for this project's Python installation (e.g. "framework/.local/Python313/Scripts/pip.py").
-    /// When set, step 5 installs pip via pip.py if it is absent from the venv.
+    /// When set, pip is installed via pip.py if it is absent from the venv.
     /// When absent, GARRALIA falls back to using the project Python's own pip.
     /// </summary>
     public string? PipScript { get; init; }

@@ -28,7 +28,7 @@ public sealed class PrereqInstallerService : IPrereqInstaller
             return NormalizePlan(configPlan);
         }
 
-        // Wire diag.py install-plan via Python helper when available.
+        // Ask the diag.py helper for an install plan when it is available.
         var diagPath = ScriptLocator.FindHelperScript(projectRoot, "diag.py");
         if (diagPath is null)
         {

@@ -9,7 +9,7 @@ public sealed record RunEventLogFile(
     DateTimeOffset LastWriteTime,
     long SizeBytes);
 
-/// <summary>Single run summary for *[A9-8b]* history view.</summary>
+/// <summary>Single run summary for the history view.</summary>
 public sealed record RunHistoryItem(
     string FilePath,
     DateTimeOffset LastWriteTime,
