@@ -107,7 +107,7 @@ private static async Task<ProbeResult> ProbeDirectAsync(
     CancellationToken cancellationToken)
 {
     // Map tool name to executable
-    var toolName = tool.ToLowerInvariant() switch
+    var executable = tool.ToLowerInvariant() switch
     {
         "python" => PythonResolver.ResolveExecutable(),
         "pyinstaller" => PythonResolver.ResolveExecutable(),
@@ -126,19 +126,16 @@ private static async Task<ProbeResult> ProbeDirectAsync(
     };
 
     // Resolve the actual executable path using CommandResolver
-    var resolution = CommandResolver.ResolveWithTrace(toolName, config, tool);
-    // From here on toolName is the resolved path, while the result keeps the caller's tool name so
+    var resolution = CommandResolver.ResolveWithTrace(executable, config, tool);
+    // From here on executable is the resolved path, while the result keeps the caller's tool name so
     // events and retries match the requirement.
-    toolName = resolution.Resolved;
-
-    // Determine version argument
-    var versionArg = tool.ToLowerInvariant() == "pyinstaller" ? "-m PyInstaller --version" : "--version";
+    executable = resolution.Resolved;
 
     try
     {
         var startInfo = new ProcessStartInfo
         {
-            FileName = toolName,
+            FileName = executable,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
@@ -162,7 +159,7 @@ private static async Task<ProbeResult> ProbeDirectAsync(
         }
         else
         {
-            startInfo.ArgumentList.Add(versionArg);
+            startInfo.ArgumentList.Add("--version");
         }
         using var process = new Process { StartInfo = startInfo };
         process.Start();
