@@ -232,9 +232,9 @@ public sealed class PrereqInstallerService : IPrereqInstaller
     {
         var args = command.Args.ToList();
 
-        EnsureWingetFlag(args, "--accept-package-agreements");
-        EnsureWingetFlag(args, "--accept-source-agreements");
-        EnsureWingetFlag(args, "--disable-interactivity");
+        EnsureFlag(args, "--accept-package-agreements");
+        EnsureFlag(args, "--accept-source-agreements");
+        EnsureFlag(args, "--disable-interactivity");
 
         // Ensure the winget source is used, unless the command already names a source.
         if (!args.Contains("--source", StringComparer.OrdinalIgnoreCase))
@@ -243,20 +243,6 @@ public sealed class PrereqInstallerService : IPrereqInstaller
         }
 
         return new InstallCommand(command.Command, args);
-    }
-
-    /// <summary>
-    /// The match ignores case and needs the whole token. A flag written as "--flag=value" is not
-    /// seen, so the bare flag is added too.
-    /// </summary>
-    private static void EnsureWingetFlag(List<string> args, string flag)
-    {
-        if (args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase)))
-        {
-            return;
-        }
-
-        args.Add(flag);
     }
 
     private static InstallCommand NormalizeChocolateyCommand(InstallCommand command)
@@ -332,6 +318,10 @@ public sealed class PrereqInstallerService : IPrereqInstaller
         return new InstallCommand(command.Command, args);
     }
 
+    /// <summary>
+    /// The match ignores case and needs the whole token. A flag written as "--flag=value" is not
+    /// seen, so the bare flag is added too.
+    /// </summary>
     private static void EnsureFlag(List<string> args, string flag)
     {
         if (args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase)))
