@@ -37,7 +37,7 @@ public sealed record RunEvent(
     /// version.
     /// </summary>
     [JsonPropertyName("run_event_version")]
-    public string EventVersion => string.IsNullOrWhiteSpace(RunEventVersion) ? "1.0" : RunEventVersion!;
+    public string EventVersion => string.IsNullOrWhiteSpace(RunEventVersion) ? "1.0" : RunEventVersion;
 
     [JsonPropertyName("run_id")]
     public string? EventRunId => RunId;

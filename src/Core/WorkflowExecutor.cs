@@ -71,7 +71,7 @@ public sealed class WorkflowExecutor
                         if (!string.IsNullOrWhiteSpace(probe.Details))
                         {
                             onOutput($"Probe detail [{req.Tool}]: {probe.Details}", false);
-                            onEvent?.Invoke(new RunEvent("workflow", RunEventType.ProbeFailed, probe.Details!, WorkflowId: workflow.Id, StepId: step.Id, Tool: req.Tool, Success: false));
+                            onEvent?.Invoke(new RunEvent("workflow", RunEventType.ProbeFailed, probe.Details, WorkflowId: workflow.Id, StepId: step.Id, Tool: req.Tool, Success: false));
                         }
 
                         if (req.InstallPolicy == InstallPolicy.Never)

@@ -132,8 +132,7 @@ public sealed class DebugProfileRunner : IDebugProfileRunner
 
             // Auto skips the confirmation callback; any other policy asks the caller.
             var approved = req.InstallPolicy == InstallPolicy.Auto
-                ? true
-                : await confirmInstallAsync(req.Tool, installPlan).ConfigureAwait(false);
+                || await confirmInstallAsync(req.Tool, installPlan).ConfigureAwait(false);
             if (!approved)
             {
                 onEvent?.Invoke(new RunEvent(
